@@ -132,13 +132,13 @@ namespace REPO1v1
 
             CentreShelves(racks.Concat(floorRows));
 
-            Logger.LogInfo($"PvP shop plan: {Plan.Count}/{placeable.Count + onShelves.Count} items, " +
+            REPO1v1.Logger.LogInfo($"PvP shop plan: {Plan.Count}/{placeable.Count + onShelves.Count} items, " +
                            $"{onShelves.Count} on the shop's shelves, {_rackCount} racks, " +
                            $"{_floorRowCount} floor rows" +
                            (Unplaced.Count > 0 ? $", no space for: {string.Join(", ", Unplaced)}" : ""));
             if (RejectedSegments.Count > 0)
             {
-                Logger.LogInfo("Walls skipped because something is in the way:" +
+                REPO1v1.Logger.LogInfo("Walls skipped because something is in the way:" +
                                string.Concat(RejectedSegments.Select(r => "\n  " + r)));
             }
         }

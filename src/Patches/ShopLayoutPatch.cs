@@ -95,7 +95,7 @@ namespace REPO1v1.Patches
             // was changed.
             if (replaced == 0)
             {
-                Logger.LogWarning(
+                REPO1v1.Logger.LogWarning(
                     $"No shop checks found in {original.DeclaringType?.Name}.{original.Name}; " +
                     $"the game may have been updated.");
             }
