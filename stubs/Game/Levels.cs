@@ -30,9 +30,9 @@ public class RunManager : MonoBehaviour
             : _completedLevel && levelShop.Count > 0 ? levelShop[Random.Range(0, levelShop.Count)]
             : levels[Random.Range(0, levels.Count)];
         levelIsShop = levelShop.Contains(levelCurrent);
+        GameDirector.instance.currentState = GameDirector.gameState.Load;
 
         SceneManager.LoadScene("Main");
-        GameDirector.instance.currentState = GameDirector.gameState.Load;
         new GameObject("Round Director").AddComponent<RoundDirector>();
         if (levelIsShop)
             new GameObject("Shop Manager").AddComponent<ShopManager>();
