@@ -180,10 +180,10 @@ public class ItemReviveItem : MonoBehaviour
         UpdatePlayerTarget();
     }
 
-    /// <summary>Targets the nearest dead player.</summary>
+    /// <summary>While held, targets the nearest dead player.</summary>
     void UpdatePlayerTarget()
     {
-        if (SemiFunc.RunIsShop())
+        if (SemiFunc.RunIsShop() || GetComponent<PhysGrabObject>().playerGrabbing.Count == 0)
         {
             playerTarget = null;
             return;

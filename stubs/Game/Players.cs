@@ -35,10 +35,11 @@ public class PlayerAvatar : MonoBehaviour
     /// <summary>For this long, landing does no fall damage.</summary>
     public void FallDamageResetSet(float time) => _fallDamageResetTimer = time;
 
-    /// <summary>The player is out: the body is disabled and the head drops where it stood.</summary>
+    /// <summary>The player is out: the body is disabled, the inventory dropped, the head left where it stood.</summary>
     public void PlayerDeath()
     {
         isDisabled = true;
+        GetComponent<Inventory>().ForceUnequip();
         playerDeathHead.transform.position = transform.position + Vector3.up;
         playerDeathHead.Trigger();
     }
@@ -137,9 +138,12 @@ public class PhysGrabber : MonoBehaviour
     {
         playerAvatar = GetComponent<PlayerAvatar>();
         photonView = GetComponent<PhotonView>();
+        // The grab point sits on the held object, not on the player.
         physGrabPoint = new GameObject("Grab Point").transform;
-        physGrabPoint.SetParent(transform, false);
+        DontDestroyOnLoad(physGrabPoint);
     }
+
+    void OnDestroy() => Destroy(physGrabPoint.gameObject);
 
     void Start()
     {
@@ -148,12 +152,15 @@ public class PhysGrabber : MonoBehaviour
             instance = this;
     }
 
-    void Update() => PhysGrabLogic();
+    void Update()
+    {
+        overrideAlwaysGrabbableTimer = Mathf.Max(0f, overrideAlwaysGrabbableTimer - Time.deltaTime);
+        PhysGrabLogic();
+    }
 
     /// <summary>Holds the grab point on the held object and the pull point in front of the player.</summary>
     void PhysGrabLogic()
     {
-        overrideAlwaysGrabbableTimer = Mathf.Max(0f, overrideAlwaysGrabbableTimer - Time.deltaTime);
         if (!grabbed)
             return;
         if (grabbedPhysGrabObject == null)
