@@ -104,10 +104,11 @@ public static class GameContent
             spot.itemVolume = volume;
             spot.itemSecretShopType = secret;
         }
-        Part(main.transform, "Extraction Point", new Vector3(0f, 0f, -4f)).AddComponent<ExtractionPoint>().isShop = true;
-        // A loose crate stands where a rack could go; a pillar is structure that can't be moved.
-        Box(main.transform, "Crate", new Vector3(6.6f, 0.4f, 4.95f), new Vector3(0.3f, 0.6f, 0.2f));
-        Box(main.transform, "Pillar", new Vector3(-6.6f, 2.5f, 4.95f), new Vector3(0.3f, 5f, 0.2f));
+        // The checkout stands near the south-west walls; a loose crate stands where a rack could
+        // go against the south wall, a pillar (structure that can't be moved) at the east wall.
+        Part(main.transform, "Extraction Point", new Vector3(-3f, 0f, -4f)).AddComponent<ExtractionPoint>().isShop = true;
+        Box(main.transform, "Crate", new Vector3(5.5f, 0.4f, -6.8f), new Vector3(0.3f, 0.6f, 0.2f));
+        Box(main.transform, "Pillar", new Vector3(6.6f, 2.5f, -4f), new Vector3(0.3f, 5f, 0.2f));
         level.ModulesNormal1.Add(Register("Level/Shop/", main));
 
         level.ModulesDeadEnd1.Add(Register("Level/Shop/", RoomPrefab("Module - Shop - DE - Car Service")));

@@ -138,7 +138,7 @@ public class PhysGrabber : MonoBehaviour
         playerAvatar = GetComponent<PlayerAvatar>();
         photonView = GetComponent<PhotonView>();
         physGrabPoint = new GameObject("Grab Point").transform;
-        physGrabPoint.SetParent(transform, false);
+        DontDestroyOnLoad(physGrabPoint);
     }
 
     void Start()
