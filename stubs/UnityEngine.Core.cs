@@ -425,7 +425,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
 
         public Vector3 position
         {
@@ -451,13 +450,10 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
 
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -558,7 +554,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None = 0, E = 101, F9 = 290, Mouse0 = 323, Mouse1 = 324 }
+    public enum KeyCode { None = 0, E = 101, F9 = 290, Mouse1 = 324 }
 
     public static class Input
     {
@@ -584,14 +580,10 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random _random = new System.Random();
+        static readonly System.Random _random = new System.Random();
 
-        public static float value => (float)_random.NextDouble();
-        public static void InitState(int seed) => _random = new System.Random(seed);
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
-        public static float Range(float minInclusive, float maxInclusive) =>
-            minInclusive + (float)_random.NextDouble() * (maxInclusive - minInclusive);
     }
 
     /// <summary>

@@ -146,8 +146,6 @@ namespace UnityEngine
 
         Matrix4x4(float[] m) => _m = m;
 
-        public float this[int row, int column] => _m[row * 4 + column];
-
         public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
         {
             float[] r = Rotation(rotation), m = new float[16];
@@ -283,7 +281,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f);
         public static Color red => new Color(1f, 0f, 0f);
-        public static Color yellow => new Color(1f, 0.92f, 0.016f);
     }
 
     public static class Mathf

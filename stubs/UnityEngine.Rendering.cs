@@ -66,8 +66,7 @@ namespace UnityEngine
         {
             ["Standard"] = new Shader("Standard", 2000, "_Color", "_MainTex", "_BumpMap", "_MetallicGlossMap",
                 "_OcclusionMap", "_EmissionMap", "_ParallaxMap", "_DetailMask", "_DetailAlbedoMap",
-                "_DetailNormalMap", "_Metallic", "_Glossiness"),
-            ["Unlit/Color"] = new Shader("Unlit/Color", 2000, "_Color")
+                "_DetailNormalMap", "_Metallic", "_Glossiness")
         };
 
         internal readonly HashSet<string> properties;

@@ -15,9 +15,10 @@ public class PvpRulesTests : GameTest
 {
     static PhysGrabber Grabber => PhysGrabber.instance;
 
+    /// <summary>A stocked PvP shop: another test may have left one that a client never stocked.</summary>
     static void InShop()
     {
-        if (!PvpShop.IsActive)
+        if (!PvpShop.IsActive || Object.FindObjectsOfType<ItemAttributes>().Length < ArmoryRacks.Placements.Count)
             Host.ChangeLevel();
     }
 

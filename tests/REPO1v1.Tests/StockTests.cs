@@ -244,8 +244,10 @@ public class StockTests : GameTest
         var wanted = StatsManager.instance.itemDictionary.Values
             .Where(item => !item.disabled && item.physicalItem && !excluded.Contains(item.itemName))
             .Select(item => item.itemName).OrderBy(name => name).ToList();
+        string[] stocked = Stocked().Select(item => item.item.itemName).OrderBy(name => name).ToArray();
+        Host.ChangeLevel();
         Assert.Contains($"PvP shop plan: {wanted.Count}/{wanted.Count} items", log());
-        Assert.Equal(wanted, Stocked().Select(item => item.item.itemName).OrderBy(name => name));
+        Assert.Equal(wanted, stocked);
     }
 
     [Fact]
@@ -267,6 +269,7 @@ public class StockTests : GameTest
         finally
         {
             extra.ForEach(item => items.Remove(item.itemName));
+            Host.ChangeLevel();
         }
     }
 }
