@@ -98,7 +98,7 @@ public class StockTests : GameTest
             // master: the volumes stay, and an item arriving from the master is not tracked here.
             Assert.Contains(Object.FindObjectsOfType<Transform>(), rack => rack.name == "PvP Display Rack");
             Assert.Empty(Stocked());
-            Assert.NotEmpty(ShopManager.instance.itemVolumes.Where(volume => volume != null));
+            Assert.Contains(ShopManager.instance.itemVolumes, volume => volume != null);
             GameObject arrived = PhotonNetwork.InstantiateRoomObject("Items/Handgun", Vector3.zero, Quaternion.identity);
             Host.Frames(1);
             Assert.Null(arrived.GetComponent<ItemRespawner>());
