@@ -13,10 +13,7 @@ namespace Photon.Pun
 {
     public enum RpcTarget { All, Others, MasterClient }
 
-    public struct PhotonMessageInfo
-    {
-        public Player Sender;
-    }
+    public struct PhotonMessageInfo { }
 
     public class PhotonView : MonoBehaviour
     {
@@ -31,9 +28,9 @@ namespace Photon.Pun
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (method == null)
                     continue;
-                // A trailing PhotonMessageInfo parameter gets the local player as sender.
+                // A trailing PhotonMessageInfo parameter is filled in.
                 object[] arguments = method.GetParameters().Length == parameters.Length + 1
-                    ? parameters.Append(new PhotonMessageInfo { Sender = PhotonNetwork.LocalPlayer }).ToArray()
+                    ? parameters.Append(new PhotonMessageInfo()).ToArray()
                     : parameters;
                 method.Invoke(component, arguments);
             }
@@ -64,7 +61,7 @@ namespace Photon.Pun
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions,
             SendOptions sendOptions)
         {
-            NetworkingClient.OnEvent(new EventData { Code = eventCode, Sender = LocalPlayer.ActorNumber, CustomData = eventContent });
+            NetworkingClient.OnEvent(new EventData { Code = eventCode, Sender = LocalPlayer.ActorNumber });
             return true;
         }
     }
@@ -99,15 +96,12 @@ namespace ExitGames.Client.Photon
 {
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-
-        public bool Reliability;
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 
     public class EventData
     {
         public byte Code;
         public int Sender { get; set; }
-        public object CustomData { get; set; }
     }
 }

@@ -58,13 +58,11 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-                throw new ArgumentException("The object to instantiate is null.");
-            GameObject clone = GameObject.Clone(source);
+            GameObject clone = GameObject.Clone(original as GameObject
+                                                ?? throw new ArgumentException("Only game objects are instantiated here."));
             clone.transform.SetPositionAndRotation(position, rotation);
             clone.AwakeTree();
-            return original is GameObject ? (T)(Object)clone : (T)(Object)clone.GetComponent(original.GetType());
+            return (T)(Object)clone;
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
@@ -111,7 +109,6 @@ namespace UnityEngine
         public void SetActive(bool value) => _active = value;
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             transform.Tree(includeInactive).SelectMany(t => t.gameObject.components).OfType<T>().ToArray();
@@ -370,12 +367,7 @@ namespace UnityEngine
 
         internal Coroutine(IEnumerator routine) => _stack.Push(routine);
 
-        internal bool Ready => Time.frameCount > _frame && _waitingFor switch
-        {
-            WaitForSeconds _ => Time.time >= _resumeAt,
-            Coroutine other => other.done,
-            _ => true
-        };
+        internal bool Ready => Time.frameCount > _frame && (!(_waitingFor is WaitForSeconds) || Time.time >= _resumeAt);
 
         /// <summary>Runs the routine, and the routines it yields, up to its next wait.</summary>
         internal void Resume()
@@ -406,9 +398,7 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) => this.seconds = seconds;

@@ -118,7 +118,6 @@ public class DebugCommandHandler : MonoBehaviour
     {
         public readonly string name, description;
         public readonly Action<bool, string[]> execute;
-        public readonly Func<bool, string, string[], List<string>> suggest;
         public readonly Func<bool> isEnabled;
         public readonly bool debugOnly;
 
@@ -128,7 +127,6 @@ public class DebugCommandHandler : MonoBehaviour
             this.name = name;
             this.description = description;
             this.execute = execute;
-            this.suggest = suggest;
             this.isEnabled = isEnabled;
             this.debugOnly = debugOnly;
         }
@@ -138,8 +136,9 @@ public class DebugCommandHandler : MonoBehaviour
     readonly Dictionary<string, ChatCommand> _commands = new Dictionary<string, ChatCommand>();
 
     void Start() => Register(new ChatCommand("help", "Lists the commands", (_, args) =>
-        DebugConsoleUI.instance.SetResponseText(string.Join(", ", Available().Select(command => command.name)),
-            Color.white, 5f), null, null, false));
+        DebugConsoleUI.instance.SetResponseText(
+            string.Join("\n", Available().Select(command => $"{command.name}: {command.description}")), Color.white, 5f),
+        null, null, false));
 
     public void Register(ChatCommand command) => _commands[command.name] = command;
 
@@ -170,7 +169,6 @@ public class DebugConsoleUI : MonoBehaviour
     public static DebugConsoleUI instance;
 
     public string responseText = "";
-    public Color responseColor;
     float _responseTimer;
 
     void Awake() => instance = this;
@@ -185,7 +183,6 @@ public class DebugConsoleUI : MonoBehaviour
     public void SetResponseText(string message, Color color, float time)
     {
         responseText = message;
-        responseColor = color;
         _responseTimer = time;
     }
 }

@@ -107,9 +107,9 @@ public class ItemEquippable : MonoBehaviour
 public class ItemGun : MonoBehaviour
 {
     public float gunRandomSpread = 5f;
-    public ItemBattery itemBattery;
 
-    void Start() => itemBattery = GetComponent<ItemBattery>();
+    // The gun needs nothing set up here; its spread comes from the prefab.
+    void Start() { }
 }
 
 public class BatteryVisualLogic : MonoBehaviour { }
