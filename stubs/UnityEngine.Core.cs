@@ -544,7 +544,16 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None = 0, E = 101, F9 = 290, Mouse1 = 324 }
+    // The keys a player binds, with the engine's numbers.
+    public enum KeyCode
+    {
+        None = 0,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+    }
 
     public static class Input
     {

@@ -42,7 +42,8 @@ public class StartTests : GameTest
         File.WriteAllLines(path, new[]
         {
             "[Shop]", $"ExcludedItems = {excluded}", "Currency = 500",
-            "[Weapons]", "AimSensitivity = 5", "ZoomFov = 3", "GrabForce = 2.5"
+            "[Upgrades]", "ResetKey = LeftControl + F7",
+            "[Weapons]", "AimSensitivity = 5", "ZoomFov = 3", "GrabForce = 2.5", "ZoomKey = Mouse2"
         });
         try
         {
@@ -53,6 +54,9 @@ public class StartTests : GameTest
             Assert.Equal(2f, PluginConfig.AimSensitivity.Value);
             Assert.Equal(10f, PluginConfig.ZoomFov.Value);
             Assert.Equal(2.5f, PluginConfig.GrabForce.Value);
+            Assert.Equal(KeyCode.F7, PluginConfig.ResetUpgradesKey.Value.MainKey);
+            Assert.Equal(new[] { KeyCode.LeftControl }, PluginConfig.ResetUpgradesKey.Value.Modifiers);
+            Assert.Equal(KeyCode.Mouse2, PluginConfig.ZoomKey.Value.MainKey);
             Assert.Contains($"ExcludedItems = {PluginConfig.ExcludedItems.Value}", File.ReadAllLines(path));
         }
         finally
