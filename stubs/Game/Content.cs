@@ -111,8 +111,12 @@ public static class GameContent
         Box(main.transform, "Pillar", new Vector3(6.6f, 2.5f, -4f), new Vector3(0.3f, 5f, 0.2f));
         level.ModulesNormal1.Add(Register("Level/Shop/", main));
 
+        // The game's own pick has more than one room of each kind.
+        level.ModulesNormal1.Add(Register("Level/Shop/", RoomPrefab("Module - Shop - N - Side Stands")));
         level.ModulesDeadEnd1.Add(Register("Level/Shop/", RoomPrefab("Module - Shop - DE - Car Service")));
+        level.ModulesDeadEnd1.Add(Register("Level/Shop/", RoomPrefab("Module - Shop - DE - Storage")));
         level.ModulesSpecial.Add(Register("Level/Shop/", RoomPrefab("Module - Shop - S - Cosmetic Machine 01")));
+        level.ModulesSpecial.Add(Register("Level/Shop/", RoomPrefab("Module - Shop - S - Arcade")));
         foreach (PrefabRef shopRoom in level.ModulesNormal1.Concat(level.ModulesDeadEnd1).Concat(level.ModulesSpecial))
             Box(shopRoom.Prefab.transform, "Garage Door", new Vector3(0f, 2f, 7.1f), new Vector3(4f, 4f, 0.2f));
         return level;

@@ -178,12 +178,10 @@ public class ExtractionPoint : MonoBehaviour
             DestroyAllPhysObjectsInShoppingList();
     }
 
-    /// <summary>Checking out: once the tube is down the purchase completes; nothing to pay cancels.</summary>
+    /// <summary>Checking out: once the tube is down a purchase with something to pay completes.</summary>
     public void OnShopClick()
     {
-        if (CancelExtraction())
-            return;
-        if (StateIs(State.Active) && tubeSlamDownEval >= 1f)
+        if (SemiFunc.ShopGetTotalCost() > 0 && StateIs(State.Active) && tubeSlamDownEval >= 1f)
             StateSet(State.Complete);
     }
 

@@ -28,15 +28,16 @@ public class ArenaTests : GameTest
         RunManager.instance.levelShop.InsertRange(0, bare);
         try
         {
+            // After a failed level the game itself goes to a normal level.
             RunManager.instance.debugLevel = null;
-            RunManager.instance.ChangeLevel(true, false);
+            RunManager.instance.ChangeLevel(false, true);
             Assert.Same(shop, RunManager.instance.levelCurrent);
             Assert.True(RunManager.instance.levelIsShop);
             Assert.Null(RunManager.instance.debugLevel);
 
             // With no shop level that has one, any shop level will do.
             RunManager.instance.levelShop.Remove(shop);
-            RunManager.instance.ChangeLevel(true, false);
+            RunManager.instance.ChangeLevel(false, true);
             Assert.Contains(RunManager.instance.levelCurrent, bare);
         }
         finally
@@ -92,19 +93,31 @@ public class ArenaTests : GameTest
     }
 
     [Fact]
-    public void The_shop_gets_the_fixed_layout_connected_to_its_neighbours()
+    public void The_shop_gets_the_fixed_layout_connected_to_its_neighbours_wherever_the_level_lists_its_rooms()
     {
+        // Each of the layout's rooms stands in another kind's list, so the game's own pick never puts it on its tile.
+        Level shop = Shop;
+        var (normal, deadEnd, special) = (shop.ModulesNormal1, shop.ModulesDeadEnd1, shop.ModulesSpecial);
+        (shop.ModulesNormal1, shop.ModulesDeadEnd1, shop.ModulesSpecial) = (special, normal, deadEnd);
         var log = Host.LogFromHere();
-        Host.ChangeLevel();
+        try
+        {
+            Host.ChangeLevel();
 
-        Assert.Contains("Fixed shop layout: Module - Shop - N - Middle Stands @0", log());
-        Module main = At(2, 0);
-        Assert.StartsWith("Module - Shop - N - Middle Stands", main.name);
-        Assert.StartsWith("Module - Shop - DE - Car Service", At(1, 0).name);
-        Assert.StartsWith("Module - Shop - S - Cosmetic Machine 01", At(3, 0).name);
-        Assert.True(main.First && main.ConnectingBottom && main.ConnectingLeft && main.ConnectingRight && main.ConnectingTop);
-        Assert.Equal(new[] { Module.Type.DeadEnd, Module.Type.Normal, Module.Type.Special },
-            new[] { 1, 2, 3 }.Select(x => LevelGenerator.Instance.LevelGrid[x, 0].type));
+            Assert.Contains("Fixed shop layout: Module - Shop - N - Middle Stands @0", log());
+            Module main = At(2, 0);
+            Assert.StartsWith("Module - Shop - N - Middle Stands", main.name);
+            Assert.StartsWith("Module - Shop - DE - Car Service", At(1, 0).name);
+            Assert.StartsWith("Module - Shop - S - Cosmetic Machine 01", At(3, 0).name);
+            Assert.True(main.First && main.ConnectingBottom && main.ConnectingLeft && main.ConnectingRight && main.ConnectingTop);
+            Assert.Equal(new[] { Module.Type.DeadEnd, Module.Type.Normal, Module.Type.Special },
+                new[] { 1, 2, 3 }.Select(x => LevelGenerator.Instance.LevelGrid[x, 0].type));
+        }
+        finally
+        {
+            (shop.ModulesNormal1, shop.ModulesDeadEnd1, shop.ModulesSpecial) = (normal, deadEnd, special);
+            Host.ChangeLevel();
+        }
     }
 
     [Fact]
