@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All }
 
     public struct PhotonMessageInfo { }
 
@@ -69,7 +69,7 @@ namespace Photon.Pun
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { MasterClient }
 
     public class RaiseEventOptions
     {

@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
 
     public enum PrimitiveType { Cube }
 
@@ -508,7 +508,7 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get; set; }
 
         // With the anchors together, as on the plugin's texts, the rect is sizeDelta in size.
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+        public Rect rect => new Rect(sizeDelta.y);
     }
 
     public static class Resources

@@ -5,9 +5,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Point }
 
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None }
 
     public sealed class Mesh : Object
     {

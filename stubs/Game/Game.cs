@@ -119,7 +119,6 @@ public class DebugCommandHandler : MonoBehaviour
         public readonly string name, description;
         public readonly Action<bool, string[]> execute;
         public readonly Func<bool> isEnabled;
-        public readonly bool debugOnly;
 
         public ChatCommand(string name, string description, Action<bool, string[]> execute,
             Func<bool, string, string[], List<string>> suggest, Func<bool> isEnabled, bool debugOnly)
@@ -128,11 +127,9 @@ public class DebugCommandHandler : MonoBehaviour
             this.description = description;
             this.execute = execute;
             this.isEnabled = isEnabled;
-            this.debugOnly = debugOnly;
         }
     }
 
-    public bool debugMode;
     readonly Dictionary<string, ChatCommand> _commands = new Dictionary<string, ChatCommand>();
 
     void Start() => Register(new ChatCommand("help", "Lists the commands", (_, args) =>
@@ -143,7 +140,7 @@ public class DebugCommandHandler : MonoBehaviour
     public void Register(ChatCommand command) => _commands[command.name] = command;
 
     IEnumerable<ChatCommand> Available() => _commands.Values
-        .Where(command => (command.isEnabled == null || command.isEnabled()) && (!command.debugOnly || debugMode));
+        .Where(command => command.isEnabled == null || command.isEnabled());
 
     /// <summary>Runs a typed line: its first word names the command, the rest are its arguments.</summary>
     public void Execute(string line)
