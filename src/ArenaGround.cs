@@ -104,25 +104,25 @@ internal static class ArenaGround
 
 		foreach ( var center in roomCenters )
 		{
-			for ( var doorZ = -half + VoidStep / 2f; doorZ < half; doorZ += VoidStep )
+			for ( var offsetX = -half + VoidStep / 2f; offsetX < half; offsetX += VoidStep )
 			{
 				float? start = null;
 				// The loop runs one step past the footprint with open forced false there, so a
 				// void run reaching the room edge is still closed and patched.
-				for ( var worldZ = -half + VoidStep / 2f; worldZ < half + VoidStep; worldZ += VoidStep )
+				for ( var offsetZ = -half + VoidStep / 2f; offsetZ < half + VoidStep; offsetZ += VoidStep )
 				{
-					var open = worldZ < half && IsVoid( new Vector3( center.x + doorZ, 0f, center.z + worldZ ) );
+					var open = offsetZ < half && IsVoid( new Vector3( center.x + offsetX, 0f, center.z + offsetZ ) );
 					if ( open && start == null )
 					{
-						start = worldZ;
+						start = offsetZ;
 					}
 					else if ( !open && start != null )
 					{
 						// Samples sit at strip centres, so each run is widened by half a step at
 						// both ends; void from 0.25 to 1.25 gives a 1.5m patch from 0 to 1.5.
 						var from = start.Value - VoidStep / 2f;
-						var to = worldZ - VoidStep / 2f;
-						AddCollider( root, "Ground Patch", new Vector3( center.x + doorZ, GroundTop - GroundThickness / 2f, center.z + ( from + to ) / 2f ), new Vector3( VoidStep, GroundThickness, to - from ) );
+						var to = offsetZ - VoidStep / 2f;
+						AddCollider( root, "Ground Patch", new Vector3( center.x + offsetX, GroundTop - GroundThickness / 2f, center.z + ( from + to ) / 2f ), new Vector3( VoidStep, GroundThickness, to - from ) );
 						count++;
 						start = null;
 					}
