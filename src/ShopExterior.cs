@@ -34,16 +34,16 @@ internal static class ShopExterior
             if (IsHideable(piece, shopRooms))
                 continue;
 
-            var size = BoundsOf(piece);
+            var bounds = BoundsOf(piece);
             // These are the only ways IsHideable refuses, checked in the same order, so anything
             // left over must reach a shop room.
             var why = IsNetworkedObject(piece.transform)
                 ? "networked"
-                : size.Intersects(TruckArea)
+                : bounds.Intersects(TruckArea)
                     ? "reaches the truck area"
                     : "reaches a shop room";
             blocker = $"{PathOf(piece.transform)} [{piece.GetType().Name}]"
-                + $" center {size.center} size {size.size}, {why}";
+                + $" center {bounds.center} size {bounds.size}, {why}";
             return false;
         }
 
@@ -82,7 +82,7 @@ internal static class ShopExterior
         var opened = 0;
         foreach (var module in Object.FindObjectsOfType<Module>()
             .Where(module => IsShopModule(module) && !IsStartRoom(module)))
-            foreach (var part in module.GetComponentsInChildren<Transform>(true).ToList())
+            foreach (var part in module.GetComponentsInChildren<Transform>(true))
                 if (part.name == "Garage Door")
                 {
                     part.gameObject.SetActive(false);
@@ -112,17 +112,17 @@ internal static class ShopExterior
             || Vector3.Distance(module.transform.position, new Vector3(0, 0, 7.5f)) < 1).Select(module =>
             RoomBounds(module.transform.position)).ToList();
         // Starts with zero size at the first room and grows to enclose every room position.
-        var polygon = new Bounds(exterior[0].transform.position, Vector3.zero);
+        var area = new Bounds(exterior[0].transform.position, Vector3.zero);
         foreach (var module in exterior)
-            polygon.Encapsulate(module.transform.position);
+            area.Encapsulate(module.transform.position);
         // grow outward so pieces around the outermost rooms are included
-        polygon.Expand(new Vector3(OutsideReach, 100, OutsideReach) * 2);
+        area.Expand(new Vector3(OutsideReach, 100, OutsideReach) * 2);
 
         var added = 0;
         foreach (var renderer in start.GetComponentsInChildren<MeshRenderer>())
         {
-            var size = renderer.bounds;
-            var extent = Mathf.Max(size.size.x, size.size.z);
+            var bounds = renderer.bounds;
+            var extent = Mathf.Max(bounds.size.x, bounds.size.z);
             var filter = renderer.GetComponent<MeshFilter>();
             // Only visible layer-0 meshes qualify. They must be 0.3–12 m wide, at least 0.3 m
             // tall, have a bottom no higher than 2 m and a top above 0.3 m, and sit inside the
@@ -134,14 +134,14 @@ internal static class ShopExterior
                 || IsNetworkedObject(renderer.transform) || IsTruckPart(renderer.transform)
                 || renderer.transform.lossyScale.x <= 0 || renderer.transform.lossyScale.y <= 0
                 || renderer.transform.lossyScale.z <= 0
-                || size.size.y < 0.3f
+                || bounds.size.y < 0.3f
                 || extent < 0.3f
                 || extent > 12
-                || size.min.y > 2
-                || size.max.y < 0.3f
-                || !polygon.Contains(size.center) || size.Intersects(TruckArea)
-                || shopRooms.Any(room => room.Intersects(size))
-                || Physics.OverlapBox(size.center, size.extents * 0.9f,
+                || bounds.min.y > 2
+                || bounds.max.y < 0.3f
+                || !area.Contains(bounds.center) || bounds.Intersects(TruckArea)
+                || shopRooms.Any(room => room.Intersects(bounds))
+                || Physics.OverlapBox(bounds.center, bounds.extents * 0.9f,
                     Quaternion.identity, ~0, QueryTriggerInteraction.Ignore).Length > 0)
                 continue;
             // Unity sizes a BoxCollider added next to a mesh to that mesh's bounds.
@@ -184,7 +184,8 @@ internal static class ShopExterior
     /// module's position.
     /// </summary>
     static Bounds RoomBounds(Vector3 moduleCenter) =>
-        new(moduleCenter - Vector3.up * 0.1f + Vector3.up * 2.5f, new Vector3(14, 5.2f, 14));
+        new(moduleCenter - Vector3.up * Patches.ShopExpansionPatch.RoomLift + Vector3.up * 2.5f,
+            new Vector3(14, 5.2f, 14));
 
     /// <summary>
     /// The scenery pieces touching an area: enabled colliders overlapping it and enabled
