@@ -383,7 +383,7 @@ namespace REPO1v1
                 : Vector3.zero;
             Vector3? extraction = ShopManager.instance != null && ShopManager.instance.extractionPoint != null
                 ? ShopManager.instance.extractionPoint.position
-                : (Vector3?)null;
+                : null;
 
             Module[] modules = Object.FindObjectsOfType<Module>();
             var result = new List<Segment>();
@@ -450,7 +450,7 @@ namespace REPO1v1
         {
             Vector3? extraction = ShopManager.instance != null && ShopManager.instance.extractionPoint != null
                 ? ShopManager.instance.extractionPoint.position
-                : (Vector3?)null;
+                : null;
 
             return Object.FindObjectsOfType<Module>()
                 .Where(module => ShopExterior.IsShopModule(module) && !ShopExterior.IsStartRoom(module))

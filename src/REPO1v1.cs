@@ -7,7 +7,7 @@ namespace REPO1v1;
 [BepInPlugin("Zenrera.REPO1v1", "REPO1v1", "1.2.0")]
 public class REPO1v1 : BaseUnityPlugin
 {
-    internal new static REPO1v1 Instance { get; private set; } = null!;
+    internal static REPO1v1 Instance { get; private set; } = null!;
     internal new static BepInEx.Logging.ManualLogSource Logger => Instance._logger;
     private BepInEx.Logging.ManualLogSource _logger => base.Logger;
     internal Harmony? Harmony { get; set; }

@@ -71,8 +71,8 @@ namespace REPO1v1.Patches
                 if (instruction.Calls(RunIsShop))
                 {
                     replaced++;
-                    var replacement = new CodeInstruction(OpCodes.Ldc_I4_0);
-                    yield return replacement.MoveLabelsFrom(instruction).MoveBlocksFrom(instruction);
+                    yield return new CodeInstruction(OpCodes.Ldc_I4_0).MoveLabelsFrom(instruction)
+                        .MoveBlocksFrom(instruction);
                 }
                 else if (instruction.LoadsField(LevelIsShop))
                 {
@@ -80,9 +80,8 @@ namespace REPO1v1.Patches
                     replaced++;
                     // The ldfld consumed the RunManager reference, so a pop takes its place to
                     // keep the stack balanced before false is pushed.
-                    var pop = new CodeInstruction(OpCodes.Pop).MoveLabelsFrom(instruction)
+                    yield return new CodeInstruction(OpCodes.Pop).MoveLabelsFrom(instruction)
                         .MoveBlocksFrom(instruction);
-                    yield return pop;
                     yield return new CodeInstruction(OpCodes.Ldc_I4_0);
                 }
                 else
