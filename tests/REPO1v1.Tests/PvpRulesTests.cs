@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace REPO1v1.Tests;
 
-/// <summary>Jobs 14 to 22: the PvP rules.</summary>
+/// <summary>The PvP rules.</summary>
 public class PvpRulesTests : GameTest
 {
     static PhysGrabber Grabber => PhysGrabber.instance;
