@@ -184,8 +184,7 @@ internal static class ShopExterior
     /// module's position.
     /// </summary>
     static Bounds RoomBounds(Vector3 moduleCenter) =>
-        new(moduleCenter - Vector3.up * Patches.ShopExpansionPatch.RoomLift + Vector3.up * 2.5f,
-            new Vector3(14, 5.2f, 14));
+        new(moduleCenter - Vector3.up * 0.1f + Vector3.up * 2.5f, new Vector3(14, 5.2f, 14));
 
     /// <summary>
     /// The scenery pieces touching an area: enabled colliders overlapping it and enabled
